@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using System.IO;
+using System.Globalization;
+
+namespace melviFen
+{
+    public static class parastTypes
+    {
+        public static Int16 parastCode;
+        public static String parastDesc;
+        public static String parastProshmo;
+        public static String parastForm;
+
+        private static List<Int16> parastCodeL;
+        private static List<String> parastDescL;
+        private static List<String> parastProshmoL;
+        private static List<String> parastFormL;
+
+        public static void readParastTypes(String parastFile)
+        {
+            try
+            {
+             
+                parastCodeL    = new List<Int16>();
+                parastDescL    = new List<String>();
+                parastProshmoL = new List<String>();
+                parastFormL    = new List<String>();
+
+                StreamReader SR;
+                SR=File.OpenText(AppDataClass.parastFile);
+                String S;
+                Boolean startParasReading = false;
+
+                while ((S= SR.ReadLine()) != null)
+                {
+                    if (S.Trim() == "<parastatiko>") {startParasReading = true;}
+                    else if (S.Trim() == "</parastatiko>")
+                    {
+                        if(startParasReading==true) 
+                        {
+                            parastCodeL.Add(parastCode);
+                            parastDescL.Add(parastDesc);
+                            parastProshmoL.Add(parastProshmo);
+                            parastFormL.Add(parastForm);
+                        }
+                        else
+                        {
+                            MessageBox.Show("Τέλος χωρίς αρχή παραστατικού!");
+                            break;
+                        }
+                    }
+                    else
+                    {
+                        if (!decodeXML(S)) 
+                        {
+                            MessageBox.Show("Παραστατικά:Μη αναγνωρίσιμος κώδικας XML");
+                            break;
+                        }
+                    }    
+                }
+                SR.Close();
+            }
+            catch
+            {
+                MessageBox.Show("Παραστατικά:Μη συμβατό αρχείο XML!");
+            }
+
+
+        }
+
+        public static Boolean decodeXML(String lineRead)
+        {
+            int triggiStart = lineRead.IndexOf('>');
+            int triggiEnd   = lineRead.IndexOf("</");
+            if ((triggiStart > -1) && (triggiEnd > -1))
+            {
+                int xmlKeyS = lineRead.IndexOf('<')+1;
+                int xmlKeyL = lineRead.IndexOf('>') - xmlKeyS;
+                string xmlKey = lineRead.Substring(xmlKeyS, xmlKeyL);
+
+                int xmlDataL = triggiEnd - triggiStart - 1;
+                string xmlData = lineRead.Substring(triggiStart+1, xmlDataL);
+ 
+                xmlDataToValues(xmlKey, xmlData);
+                return (true); 
+            }
+            return(false);
+        }
+
+        public static void xmlDataToValues(String xmlKeyR, String xmlDataR)
+        {
+            switch (xmlKeyR)
+            {
+                case "kodikos":     parastCode   = Convert.ToInt16(xmlDataR);   break;
+                case "perigrafh":   parastDesc   = xmlDataR;   break;
+                case "prosimo":     parastProshmo= xmlDataR;   break;
+                case "forma":       parastForm   = xmlDataR;   break;
+            }
+        }
+
+        public static int FindParastIndex(String parast)
+        {
+            int parastIndex = -1;
+            try
+            {
+                Int16 parastNum = Convert.ToInt16(parast.ToString().Trim());
+                for (Int16 i = 0; i < ((IEnumerable<Int16>)parastCodeL).Count<Int16>(); ++i)
+                {
+                    if (parastCodeL[i] == parastNum)
+                    {
+                        parastIndex = i;
+                        break;
+                    }
+                }
+            }
+            catch { }
+            return(parastIndex);
+        }
+        public static String fixValues(String pData, int pIndex, String formatStr)
+        {
+           NumberFormatInfo FormatSyst = new CultureInfo("", false).NumberFormat;
+           Decimal pDataDec = Convert.ToDecimal(pData, FormatSyst);
+           String retVal = "";
+           String prosimo = parastProshmoL[pIndex];
+           switch (prosimo)
+           {
+              case "+":
+                 if(pDataDec < 0) pDataDec = pDataDec * -1;
+                 retVal = pDataDec.ToString(formatStr, FormatSyst);
+                 break;
+              case "-":
+                 if(pDataDec > 0) pDataDec = pDataDec * -1;
+                 retVal = pDataDec.ToString(formatStr, FormatSyst);
+                 break;
+              case "0":
+                 pDataDec = 0;
+                 retVal = pDataDec.ToString(formatStr, FormatSyst);
+                 break;
+              case "U":
+                 retVal = pDataDec.ToString(formatStr, FormatSyst);
+                 break;
+           }
+           return retVal;
+        }
+
+        public static List<String> getParastTypesAndDesc()
+        {
+            List<String> parastLdesc = new List<String> ();
+            for (int i = 0; i < parastCodeL.Count; i++)
+            {
+                parastLdesc.Add(parastCodeL[i] + "-" + parastDescL[i]);
+            }
+
+            return (parastLdesc);
+        }
+    }
+
+}

@@ -1,0 +1,160 @@
+using System;
+
+
+public struct SIGNDEVICE
+{
+    public string strSerialNo;
+    public SDSTAT Status;
+    public SDSUMMARY Summ;
+}
+public struct SDSTAT
+{
+    public int bErrorCode;
+    public int bDevStatus;
+    public int bAppStatus;
+}
+public struct SDSUMMARY
+{
+    public Int64 wLastClosure;
+    public Int64 dwProgressiveCount;
+    public Int64 wDailyCount;
+    public Int64 dwBlockDataCount;
+    public Int64 wDailyFree;
+}
+public struct SDVERSION
+{
+    public string strVendor;
+    public string strModel;
+    public string strVersion;
+};
+public struct SDTIME
+{
+    public string bDate;
+    public string bTime;
+};
+public struct SDSIGNINFO
+{
+    public Int64 dwProgressiveNo;
+    public Int64 wDailyNo;
+    public SDTIME Time;
+    public string bSignature;
+    public string dSignature;
+    public string strDeviceId;
+    public Int64 wClosureNo;
+};
+public struct SDSIGNINFOTOTALS
+{
+    public Int64 dwProgressiveNo;
+    public Int64 wDailyNo;
+    public SDTIME Time;
+    public string bSignature;
+    public string strDeviceId;
+    public Int64 wClosureNo;
+    public string DailySalesA;
+    public string DailySalesB;
+    public string DailySalesC;
+    public string DailySalesD;
+    public string SumSalesA;
+    public string SumSalesB;
+    public string SumSalesC;
+    public string SumSalesD;
+}
+public struct HEADERS
+{
+    public string Header1;
+    public string Header2;
+    public string Header3;
+    public string Header4;
+    public string Header5;
+    public string Header6;
+}
+public struct STARTENDZDATE
+{
+    public int StartZ;
+    public SDTIME StartDate;
+    public int EndZ;
+    public SDTIME EndDate;
+}
+public struct VATRATES
+{
+    public string vatA;
+    public string vatB;
+    public string vatC;
+    public string vatD;
+}
+
+namespace cyraFen
+{
+    public enum MachineState : int
+    {
+        ERR_SUCCESS = 0,           /* NO Error Encountered.              */
+        ERR_BADARGUMENT,           /* BAD Argument.                      */
+        ERR_FILEIO_ERROR,          /* A File open or Write Error found.  */
+        ERR_COMMUNICATION_ERROR,   /* Communication Failure.             */
+        ERR_UNRECOVERABLE_ERROR,   /* An internal region under tampered. */
+        ERR_UNEXPECTED_ERROR,      /* An Unexpected exception caught.    */
+        ERR_INVALIDDEVICEID,       /* The device driver file is corrupted  or Device Id no associated to any device files on disk. */
+        ERR_INVALIDBASEDIR,        /* Device Data disk location is invalid */
+        ERR_DEVFILELOAD_ERR,       /* Unable to load the initialization file */
+        ERR_NOTSELECTED,           /* Device is not selected for initialization */
+        ERR_INVALIDINPUTFILE,      /* The input file (INFOSIGN) is invalid */
+        ERR_DEVICE_NOT_FOUND,      /* The device was not found in the disk machine deviceInit.xml file */
+        ERR_NETSYS_FAILED,         /* Network system failed */
+        ERR_SERVER_UNAVAILABLE,    /* The signing Server is Unavailable */
+        ERR_SERVER_COM_ERROR,      /* Communication error to signing Server */
+        ERR_NO_RESOURCES
+    }
+    public enum cmderr
+    {
+        CMDERR_NONE = 0,
+        CMDERR_NUMFIELDS,
+        CMDERR_FIELDLONG,
+        CMDERR_FIELDSMALL,
+        CMDERR_FIELDSIZE,
+        CMDERR_FIELDCHECK,
+        CMDERR_BADREQ,
+        CMDERR_FISCRECNO,
+        CMDERR_FISCRECTYPEERR,
+        CMDERR_PRNTYPE,
+        CMDERR_DAYOPEN,
+        CMDERR_NONRTCJUMPER,
+        CMDERR_RTCDATA,
+        CMDERR_NOTRANSFM,
+        CMDERR_BUSY,
+        CMDERR_NOMOREHEADER,
+        CMDERR_INPROGRESS,
+        CMDERR_NOTOPEN,
+        CMDERR_SIGNDATAERR,
+        CMDERR_SIGNERR,
+        CMDERR_TAKEZ,
+        CMDERR_ZNUMERR,
+        CMDERR_ZRECORDBAD,
+        CMDERR_INTOMENU,
+        CMDERR_DAYFULL,
+        CMDERR_PAPEREND,
+        CMDERR_PRINTEROFFLINE,
+        CMDERR_FISCALOFFLINE,
+        CMDERR_FATAL,
+        CMDERR_FISCALFULL,
+        CMDERR_NODATA,
+        CMDERR_NOSIGNATURE,
+        CMDERR_BATTERYBAD,
+        CMDERR_RCVROPEN,
+        CMDERR_NORESET,
+        CMDERR_BADRTC,
+        CMDERR_DATEWARNING,
+        CMDERR_BADCHARINSTREAM,
+        CMDERR_CANTINITFM,
+        CMDERR_ISPRINTING,
+        CMDERR_PRNBUSY,
+        CMDERR_TEMPHIGH,
+        CMDERR_ISPRNISBUSY
+    }
+    public enum status
+    {
+        BUSY = 1,    /* The command is busy with sending the request to Device. */
+        RETRY,      /* The command is ready to send the request to Device. */
+        REPORT,     /* The command is waiting for the Device to respond. */
+        FATAL,       /* The command encountered a Fatal Error. */
+    }
+}
