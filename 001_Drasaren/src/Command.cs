@@ -156,7 +156,7 @@ namespace Drasaren
             uniqueTxnId.Append(stringTime);
         }
 
-        static void Main(string[] args)
+        internal static void Main(string[] args)
         {
             int cur = 5;
             DateTime curTime = DateTime.Now;

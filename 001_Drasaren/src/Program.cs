@@ -57,10 +57,8 @@ namespace Drasaren
 
                 if (args[0].Equals("sale"))
                 {
-                    
-                    Console.WriteLine("TIMESTAMP : " + timestamp);
-                    Console.WriteLine("ERROR : 0");
-                    Console.WriteLine("DIAGNOSTIC : ");
+                    Command.Main(args);
+                    return;
                 }
 
                 /* stop command */

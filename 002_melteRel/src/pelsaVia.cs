@@ -831,8 +831,9 @@ namespace melteRel
                         Int16 device_mm = Convert.ToInt16(ddt[1].Substring(2, 2));
                         Int16 device_yy = Convert.ToInt16("20" + ddt[1].Substring(4, 2));
                         Int16 device_hh = Convert.ToInt16(ddt[1].Substring(7, 2));
-                        Int16 device_ss = Convert.ToInt16(ddt[1].Substring(9, 2));
-                        DateTime dtDevice = new DateTime(device_yy, device_mm, device_dd, device_hh, device_hh, device_ss);
+                        Int16 device_mi = Convert.ToInt16(ddt[1].Substring(9, 2));
+                        Int16 device_ss = Convert.ToInt16(ddt[1].Substring(11, 2));
+                        DateTime dtDevice = new DateTime(device_yy, device_mm, device_dd, device_hh, device_mi, device_ss);
                         TimeSpan tsDiff = dtDevice - dtCorrect;
                     }
                     catch
@@ -874,8 +875,7 @@ namespace melteRel
         string getEsdIdAndZ(string fullPath)
         {
             //ID;DATE;TIME;ZNU;TXN;GROSSTOTAL;VATBASE1;VATBASE2;VATBASE3;VATBASE4;VATBASE5;VAT1;VAT2;VAT3;VAT4;PNTEXP;HMACSIGN
-            int pos = fullPath.LastIndexOf("\\")+1;
-            string shortPath = fullPath.Substring(pos);
+            string shortPath = Path.GetFileName(fullPath);
             string retVal = shortPath.Substring(0, 11) + ";" + shortPath.Substring(17, 4) + ";";
             return retVal;
         }
@@ -974,7 +974,7 @@ namespace melteRel
 
             NetworkStream ns = tc.GetStream();
 
-            byte[] sendBytes = getCommandBytes("?");
+            byte[] sendBytes = getCommandBytes("T/" + taxDate + "/" + taxTime);
             retVal = sendCommandToStream(ns, sendBytes);
 
             try
@@ -1011,8 +1011,9 @@ namespace melteRel
                 Int16 device_mm = Convert.ToInt16(ddt[1].Substring(2, 2));
                 Int16 device_yy = Convert.ToInt16("20" + ddt[1].Substring(4, 2));
                 Int16 device_hh = Convert.ToInt16(ddt[1].Substring(7, 2));
-                Int16 device_ss = Convert.ToInt16(ddt[1].Substring(9, 2));
-                dtDevice = new DateTime(device_yy, device_mm, device_dd, device_hh, device_hh, device_ss);
+                Int16 device_mi = Convert.ToInt16(ddt[1].Substring(9, 2));
+                Int16 device_ss = Convert.ToInt16(ddt[1].Substring(11, 2));
+                dtDevice = new DateTime(device_yy, device_mm, device_dd, device_hh, device_mi, device_ss);
             }
             catch
             {
@@ -1034,8 +1035,9 @@ namespace melteRel
                 Int16 device_mm = Convert.ToInt16(ddt[1].Substring(2, 2));
                 Int16 device_yy = Convert.ToInt16("20" + ddt[1].Substring(4, 2));
                 Int16 device_hh = Convert.ToInt16(ddt[1].Substring(7, 2));
-                Int16 device_ss = Convert.ToInt16(ddt[1].Substring(9, 2));
-                dtZ = new DateTime(device_yy, device_mm, device_dd, device_hh, device_hh, device_ss);
+                Int16 device_mi = Convert.ToInt16(ddt[1].Substring(9, 2));
+                Int16 device_ss = Convert.ToInt16(ddt[1].Substring(11, 2));
+                dtZ = new DateTime(device_yy, device_mm, device_dd, device_hh, device_mi, device_ss);
             }
             catch
             {
