@@ -1,4 +1,4 @@
-using belbevex_gr;
+using cyraFen;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

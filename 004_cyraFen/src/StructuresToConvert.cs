@@ -150,6 +150,30 @@ namespace cyraFen
         CMDERR_TEMPHIGH,
         CMDERR_ISPRNISBUSY
     }
+    // The device's error codes (cmderr values) under the names that melviFen's newEsdFuncs checks.
+    public enum err
+    {
+        ERR_SUCCESS = cmderr.CMDERR_NONE,
+        ERR_FM_NOTFOUND = cmderr.CMDERR_NONRTCJUMPER,
+        ERR_FM_OFFLINE = cmderr.CMDERR_RTCDATA,
+        ERR_FM_FAILURE = cmderr.CMDERR_PRINTEROFFLINE,
+        ERR_FM_MALFUNCTION = cmderr.CMDERR_FISCALOFFLINE,
+        ERR_MALFUNCTION = cmderr.CMDERR_FATAL,
+        ERR_FULL = cmderr.CMDERR_FISCALFULL,
+        ERR_LOBAT = cmderr.CMDERR_BATTERYBAD,
+        ERR_RTCERROR = cmderr.CMDERR_BADRTC,
+        ERR_KEYOPEN = cmderr.CMDERR_INTOMENU,
+        ERR_NEEDPAPER = cmderr.CMDERR_PAPEREND,
+        ERR_RECEIPTOPEN = cmderr.CMDERR_TAKEZ,
+        ERR_BUSY = cmderr.CMDERR_DAYFULL,
+        ERR_INVALIDMODE = cmderr.CMDERR_DATEWARNING,
+        ERR_INVCAT = cmderr.CMDERR_DAYOPEN,
+        ERR_NETWORKRECCREATED = cmderr.CMDERR_ISPRINTING,
+        ERR_CMDPARSE = cmderr.CMDERR_INPROGRESS,
+        ERR_RECEIPTSTAT = cmderr.CMDERR_RCVROPEN,
+        ERR_NOTRESET = cmderr.CMDERR_NORESET,
+        ERR_INVALIDZ = cmderr.CMDERR_ZNUMERR
+    }
     public enum status
     {
         BUSY = 1,    /* The command is busy with sending the request to Device. */
