@@ -164,7 +164,7 @@ namespace EsdAadeStub
                     return ok;
                 }
                 if (cmd == "^") { blockKind = -1; block.Clear(); return Status(0, false); }
-                if (cmd.StartsWith("H/")) { Header = cmd.Substring(2); return ok; }
+                if (cmd.StartsWith("H/")) { Header = Encoding.GetEncoding("ISO-8859-7").GetString(message, 2, message.Length - 2); return ok; }
                 return Status(0x06, blockKind >= 0);
             }
         }
