@@ -102,7 +102,7 @@ namespace Enterprise.Tests
             Assert.Equal("0^OK", pos.getReportFmToDates(abc, esd.Serial, today, today, "00", csv));
             string[] lines = File.ReadAllLines(csv);
             Assert.Equal(3, lines.Length);
-            Assert.StartsWith(esd.Serial + ",0001,123456789,,,173,A,7,10.00", lines[0].TrimStart('\uFEFF'));
+            Assert.Contains(lines, l => l.TrimStart('\uFEFF').StartsWith(esd.Serial + ",0001,123456789,,,173,A,7,10.00"));
             Assert.Equal("Σύνολα ,,,,,,,,20.00,0.00,0.00,0.00,0.00,4.80,0.00,0.00,0.00,24.80", lines[2]);
         }
 

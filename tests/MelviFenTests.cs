@@ -42,7 +42,7 @@ namespace Enterprise.Tests
                 "<mtxtPathabcFiles>" + abc + "</mtxtPathabcFiles>", "<mtxtPathEncrypt>" + encrypt + "</mtxtPathEncrypt>",
                 "<mtxtRateA>6</mtxtRateA>", "<mtxtRateB>13</mtxtRateB>", "<mtxtRateC>24</mtxtRateC>", "<mtxtRateD>36</mtxtRateD>",
                 "<mtxtURLServer>http://127.0.0.1:18091/</mtxtURLServer>", "<mtxtAESKey>" + Helpers.AesKey + "</mtxtAESKey>",
-                "<mtxtSendGGPS>" + sendGGPS + "</mtxtSendGGPS>", "<mtxtValidAESCode>1</mtxtValidAESCode>", "<mtxtTraining>0</mtxtTraining>",
+                "<mtxtSendGGPS>" + sendGGPS + "</mtxtSendGGPS>", "<mtxtValidAESCode>1</mtxtValidAESCode>",
                 "<mtxtEsdIP>" + (esdIp ?? ip) + "</mtxtEsdIP>", "<mtxtTCPIp>127.0.0.1</mtxtTCPIp>", "<mtxtPort>" + port + "</mtxtPort>"
             });
             newEsdFuncs.client = null;

@@ -203,7 +203,7 @@ namespace melviFen
 
         public byte[] ToByteArray(string hex)
         {
-            return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
+            return newEsdFuncs.StringToByteArray(hex);
         }
 
         // the total of the e-file beside an _a file, with the decimals asked for ("" when there is none)
