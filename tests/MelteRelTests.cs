@@ -1,7 +1,9 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using EsdAadeStub;
 using melteRel;
 using Xunit;
@@ -94,6 +96,26 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void ZReportGoesOnPastAMissingZThatCantBeRebuilt()
+        {
+            var aade = new AadeStub(18090, Helpers.AesKey, Helpers.TempDir("aade")).Start();
+            try
+            {
+                string log = Path.Combine(Path.GetDirectoryName(typeof(pelsaVia).Assembly.Location), "aade.log");
+                File.Delete(log);
+                pos.get_Signature(ip, abc, Receipt, ELine);
+                Helpers.EsdCommand(ip, "x/2///");
+                Assert.Equal("0^Εκκίνηση διαδικασίας αποστολής", pos.issueZReport(ip, abc, "http://127.0.0.1:18090/", Helpers.AesKey));
+                esd.Stop();
+                Assert.True(Helpers.WaitFor(() => File.Exists(log) && File.ReadAllLines(log).Last() == "Problem during upload if Z number2"),
+                    File.Exists(log) ? File.ReadAllText(log) : "no aade.log");
+                string[] lines = File.ReadAllLines(log);
+                Assert.Equal("Error creating S File", lines[Array.IndexOf(lines, "Processing Z number 1") + 1]);
+            }
+            finally { aade.Stop(); }
+        }
+
+        [Fact]
         public void ReportByDatesListsTheEFilesWithTotals()
         {
             pos.get_Signature(ip, abc, Receipt, ELine);
@@ -104,6 +126,13 @@ namespace Enterprise.Tests
             Assert.Equal(3, lines.Length);
             Assert.Contains(lines, l => l.TrimStart('\uFEFF').StartsWith(esd.Serial + ",0001,123456789,,,173,A,7,10.00"));
             Assert.Equal("Σύνολα ,,,,,,,,20.00,0.00,0.00,0.00,0.00,4.80,0.00,0.00,0.00,24.80", lines[2]);
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+                Assert.Equal("0^OK", pos.getReportFmToDates(abc, esd.Serial, today, today, "00", csv));
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         [Fact]
@@ -126,6 +155,13 @@ namespace Enterprise.Tests
             Assert.StartsWith("902^", pos.getReportFmToDates(abc, esd.Serial, "20261399", "20261201", "00", Path.Combine(abc, "r.csv")));
             Assert.StartsWith("903^", pos.getReportFmToZno(abc, esd.Serial, "one", "2", "00", Path.Combine(abc, "r.csv")));
             Assert.StartsWith("905^", pos.getReportFmToZno(abc, esd.Serial, "90", "99", "00", Path.Combine(abc, "r.csv")));
+            Directory.CreateDirectory(Path.Combine(abc, esd.Serial));
+            File.WriteAllText(Path.Combine(abc, esd.Serial, "Z1"), "");
+            Assert.Matches("^-\\d+\\^.+", pos.issueZReport(ip, abc, "http://127.0.0.1:18090/", Helpers.AesKey));
+            Helpers.EsdCommand(ip, "T/" + DateTime.Now.AddMinutes(-125).ToString("ddMMyy/HHmmss"));
+            Assert.StartsWith("903^", pos.issueZReport(ip, abc, "http://127.0.0.1:18090/", Helpers.AesKey));
+            Helpers.EsdCommand(ip, "T/" + DateTime.Now.AddMinutes(-15).ToString("ddMMyy/HHmmss"));
+            Assert.Matches("^904\\^.* 1[45] λεπτά", pos.get_Signature(ip, abc, Receipt, ELine));
             esd.Stop();
             Assert.Matches("^-\\d+\\^.+", pos.get_ESD_Status(ip));
             Assert.Matches("^-\\d+\\^.+", pos.get_Signature(ip, abc, Receipt, ELine));

@@ -304,13 +304,15 @@ namespace melteRel
             {
                 createCDFiles(pathABCSnZn, esdIP);
                 dFiles = Directory.GetFiles(pathABCSnZn, searchPattern);
+                if (dFiles.Count() == 0) return false;
             }
 
             string sFileNam = dFiles[0].Replace("d.txt", "s.txt");
+            FileStream outFS = null;
             try
             {
                 byte[] jsbytes;
-                FileStream outFS = new FileStream(sFileNam, FileMode.Create, FileAccess.Write);
+                outFS = new FileStream(sFileNam, FileMode.Create, FileAccess.Write);
                 
                 //write the record files
 
@@ -332,7 +334,7 @@ namespace melteRel
             }
             catch
             {
-                
+                if (outFS != null) outFS.Close();
             }
             return retVal;
         }
@@ -408,7 +410,7 @@ namespace melteRel
             {
                 int rndNo = rndBytes[i];
                 if (rndNo == 0) rndNo = 132;
-                retVal += rndNo.ToString("X");
+                retVal += rndNo.ToString("X2");
             }
             return retVal;
         }
@@ -440,6 +442,7 @@ namespace melteRel
                 Directory.CreateDirectory(encryptFilePath);
             }
 
+            FileStream fr = null, fc = null;
             try
             {
                 AesManaged myAes = new AesManaged();
@@ -453,10 +456,10 @@ namespace melteRel
 
                 ICryptoTransform myEncryptor = myAes.CreateEncryptor(bAESKey, bAESIv);
 
-                FileStream fr = new FileStream(file, FileMode.Open, FileAccess.Read);
+                fr = new FileStream(file, FileMode.Open, FileAccess.Read);
                 byte[] encIn = new byte[fr.Length];
                 fr.Read(encIn, 0, (int)fr.Length);
-                FileStream fc = new FileStream(sFilePathEncrypt, FileMode.Create, FileAccess.Write);
+                fc = new FileStream(sFilePathEncrypt, FileMode.Create, FileAccess.Write);
                 CryptoStream cs = new CryptoStream(fc, myEncryptor, CryptoStreamMode.Write);
                 cs.Write(encIn, 0, (int)fr.Length);
                 cs.FlushFinalBlock();
@@ -468,6 +471,8 @@ namespace melteRel
             }
             catch
             {
+                if (fr != null) fr.Close();
+                if (fc != null) fc.Close();
             }
 
             return retVal;
@@ -503,6 +508,7 @@ namespace melteRel
                 }
                 if (bFound)
                 {
+                    response.Close();
                     response = sendDataToUrl(url, pathABCSnZn);
                 }
 
@@ -1048,14 +1054,14 @@ namespace melteRel
             tsDiff = dtDevice - dtZ;
             if (dtZ > dtDevice)
             {
-                if (Math.Abs(tsDiff.Minutes) > 30)
+                if (Math.Abs(tsDiff.TotalMinutes) > 30)
                 {
                     retVal = "903^Διαφορά ώρας μεγαλύτερη από 30 λεπτά, καλέστε τεχνικό.";
                     return retVal;
                 }
                 else
                 {
-                    retVal = "904^Υπάρχει μεταγενέστερη έκδοση Ζ. Περιμένετε " + tsDiff.Minutes.ToString() + " λεπτά.";
+                    retVal = "904^Υπάρχει μεταγενέστερη έκδοση Ζ. Περιμένετε " + Math.Abs(tsDiff.Minutes).ToString() + " λεπτά.";
                     return retVal;
                 }
             }
@@ -1400,7 +1406,7 @@ namespace melteRel
             string dateVal1 = fmDate.Substring(6, 2) + "/" + fmDate.Substring(4, 2) + "/" + fmDate.Substring(0, 4);
             try
             {
-                fromDate = DateTime.Parse(dateVal1);
+                fromDate = DateTime.ParseExact(dateVal1, "dd/MM/yyyy", CultureInfo.InvariantCulture);
             }
             catch
             {
@@ -1410,7 +1416,7 @@ namespace melteRel
             string dateVal2 = toDate.Substring(6, 2) + "/" + toDate.Substring(4, 2) + "/" + toDate.Substring(0, 4);
             try
             {
-                untillDate = DateTime.Parse(dateVal2);
+                untillDate = DateTime.ParseExact(dateVal2, "dd/MM/yyyy", CultureInfo.InvariantCulture);
             }
             catch
             {
@@ -1464,8 +1470,9 @@ namespace melteRel
                     }
                 }
             }
-            catch
+            catch (Exception e)
             {
+                retVal = makeErrorString(e);
             }
             return retVal;
         }
@@ -1573,14 +1580,15 @@ namespace melteRel
             byte[] sendBytes = getCommandBytes(cmdDevId);
             retVal = sendCommandToStream(ns, sendBytes);
 
-            if (retVal.Substring(0, 1) == "0")
+            if (retVal.StartsWith("0"))
             {
                 do
                 {
                     cmdz = "Z/";
                     byte[] getZCmd = getCommandBytes(cmdz);
                     zResp = sendCommandToStream(ns, getZCmd);
-                } while (zResp.Substring(0, 1) == "1");
+                    if (zResp.StartsWith("1")) Thread.Sleep(500);
+                } while (zResp.StartsWith("1"));
 
                 string[] respArr = zResp.Split('^');
                 if (respArr[0] == "0")
@@ -1602,6 +1610,11 @@ namespace melteRel
 
                         string pathABCSernoClosure = PathABC + "\\" + zDevId + "\\Z" + closingNo;
                         retVal = writeCDFiles(pathABCSernoClosure, taxDate, taxTime, salesDate, salesTime, zDevId, closingNo);
+                        if (retVal.Split('^')[0] != "0")
+                        {
+                            tc.Dispose();
+                            return retVal;
+                        }
                         string pathABCSernoZno = PathABC + "\\" + zDevId + "\\Z" + closingNo.ToString().Trim();
                         ThreadStart childref = delegate
                         {
@@ -1612,16 +1625,19 @@ namespace melteRel
                     }
                     else
                     {
-                        return retVal;
+                        tc.Dispose();
+                        return string.Join("^", respArr);
                     }
                 }
                 else
                 {
-                    return retVal;
+                    tc.Dispose();
+                    return zResp;
                 }
             }
             else
             {
+                tc.Dispose();
                 return retVal;
             }
 
