@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -34,15 +35,15 @@ namespace Enterprise.Tests
         }
 
         // the settings file as the program keeps it, then the program started as Program starts it
-        grsums Start(string sendGGPS = "1", string esdIp = null)
+        grsums Start(string sendGGPS = "1", string esdIp = null, string url = "http://127.0.0.1:18091/")
         {
             if (window != null) Ui.Run(() => window.Close());
             File.WriteAllLines(Path.Combine(Path.GetDirectoryName(typeof(grsums).Assembly.Location), "Setings.xml"), new[]
             {
                 "<mtxtPathabcFiles>" + abc + "</mtxtPathabcFiles>", "<mtxtPathEncrypt>" + encrypt + "</mtxtPathEncrypt>",
                 "<mtxtRateA>6</mtxtRateA>", "<mtxtRateB>13</mtxtRateB>", "<mtxtRateC>24</mtxtRateC>", "<mtxtRateD>36</mtxtRateD>",
-                "<mtxtURLServer>http://127.0.0.1:18091/</mtxtURLServer>", "<mtxtAESKey>" + Helpers.AesKey + "</mtxtAESKey>",
-                "<mtxtSendGGPS>" + sendGGPS + "</mtxtSendGGPS>", "<mtxtValidAESCode>1</mtxtValidAESCode>",
+                "<mtxtURLServer>" + url + "</mtxtURLServer>", "<mtxtAESKey>" + Helpers.AesKey + "</mtxtAESKey>",
+                "<mtxtTraining>0</mtxtTraining>", "<mtxtSendGGPS>" + sendGGPS + "</mtxtSendGGPS>", "<mtxtValidAESCode>1</mtxtValidAESCode>",
                 "<mtxtEsdIP>" + (esdIp ?? ip) + "</mtxtEsdIP>", "<mtxtTCPIp>127.0.0.1</mtxtTCPIp>", "<mtxtPort>" + port + "</mtxtPort>"
             });
             newEsdFuncs.client = null;
@@ -115,6 +116,7 @@ namespace Enterprise.Tests
         [Fact]
         public void InterimSendUploadsTheOpenDaysNewEFiles()
         {
+            Helpers.EsdCommand(ip, "T/" + DateTime.Now.AddHours(3).ToString("ddMMyy/HHmmss"));
             Start();
             Click("btIssueZ");
             Sign();
@@ -123,6 +125,21 @@ namespace Enterprise.Tests
             string sent = File.ReadAllText(Path.Combine(aade.Folder, Path.GetFileName(tmp)));
             Assert.StartsWith("123456789;;;173;A;1;10.00", sent);
             Assert.Equal("", Shown("lblError"));
+            Assert.Single(File.ReadAllLines(Path.Combine(ZFolder(2), AppDataClass.eFilesSentFileName)));
+            DateTime named = DateTime.ParseExact(Path.GetFileName(tmp).Substring(11, 10), "yyMMddHHmm", null);
+            Assert.InRange((esd.Clock - named).TotalMinutes, 0, 2);
+        }
+
+        [Fact]
+        public void InterimSendAfterTheMissingZRecordsItsEFiles()
+        {
+            Start(sendGGPS: "0");
+            Click("btIssueZ");
+            Start();
+            Sign();
+            Click("btSendTmp");
+            string s = Path.GetFileName(Directory.GetFiles(ZFolder(1), "*_s.txt").Single());
+            Assert.True(File.Exists(Path.Combine(aade.Folder, s)), s);
             Assert.Single(File.ReadAllLines(Path.Combine(ZFolder(2), AppDataClass.eFilesSentFileName)));
         }
 
@@ -145,18 +162,38 @@ namespace Enterprise.Tests
             Assert.False(Ui.Run(() => menu.Enabled));
             Ui.Run(() =>
             {
+                dialog.Controls["VatD"].Text = "150";
+                ((Button)dialog.Controls["button3"]).PerformClick();
+            });
+            Assert.Equal("36", configClass.RateD);
+            Ui.Run(() =>
+            {
                 dialog.Controls["tbURLServer"].Text = "http://127.0.0.1:18091/aade";
                 dialog.Controls["VatD"].Text = "17";
+                ((CheckedListBox)dialog.Controls["checkedListBox1"]).SetItemChecked(0, true);
                 ((Button)dialog.Controls["button3"]).PerformClick();
                 dialog.Close();
             });
             Assert.True(Ui.Run(() => menu.Enabled));
-            configClass.urlServer = configClass.RateD = "";
+            configClass.urlServer = configClass.RateD = configClass.training = "";
 
             window = Ui.Run(() => { window.Close(); var w = new grsums(); w.Show(); return w; });
             Assert.Equal("http://127.0.0.1:18091/aade", configClass.urlServer);
             Assert.Equal("17", configClass.RateD);
             Assert.Equal(abc, configClass.PathabcFiles);
+            Assert.Equal("TST12345678", Shown("lblSerial"));
+        }
+
+        [Fact]
+        public void DocumentTypesFileWithDeclarationAndRootIsReadWhole()
+        {
+            Start();
+            string file = Path.Combine(abc, "types.xml");
+            File.WriteAllLines(file, new[] { "<?xml version=\"1.0\" encoding=\"utf-8\"?>", "<parastatika>", "",
+                "<parastatiko>", "<kodikos>173</kodikos>", "<perigrafh>Απόδειξη</perigrafh>", "<prosimo>+</prosimo>", "</parastatiko>", "",
+                "<parastatiko>", "<kodikos>175</kodikos>", "<perigrafh>Πιστωτικό</perigrafh>", "<prosimo>-</prosimo>", "</parastatiko>", "</parastatika>" });
+            parastTypes.readParastTypes(file);
+            Assert.Equal(new[] { "173-Απόδειξη", "175-Πιστωτικό" }, parastTypes.getParastTypesAndDesc());
         }
 
         [Fact]
@@ -185,11 +222,70 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void MissingZWithoutLocalFilesIsSentUnderItsOwnNumber()
+        {
+            Helpers.EsdCommand(ip, "x/2///");
+            Start();
+            Sign();
+            Click("btIssueZ");
+            string s = Directory.GetFiles(ZFolder(1), "*_s.txt").Single();
+            Assert.EndsWith("0001_s.txt", s);
+            Assert.True(File.Exists(Path.Combine(aade.Folder, Path.GetFileName(s))), s);
+            Assert.Equal("", Shown("lblError"));
+        }
+
+        [Fact]
+        public void AadeReplyWithoutAnErrorNumberIsAFailedSend()
+        {
+            var server = new HttpListener();
+            server.Prefixes.Add("http://127.0.0.1:18092/");
+            server.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    HttpListenerContext ctx = server.GetContext();
+                    byte[] body = Encoding.ASCII.GetBytes("<html><body>Service Unavailable</body></html>");
+                    ctx.Response.OutputStream.Write(body, 0, body.Length);
+                    ctx.Response.Close();
+                }
+                catch (HttpListenerException) { }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                Start(url: "http://127.0.0.1:18092/");
+                Sign();
+                Click("btIssueZ");
+                Assert.Equal("1", Shown("lblLastZ"));
+                Assert.Contains(Ui.Run(() => ((ListBox)window.Controls["lbMessages"]).Items.Cast<string>().ToList()), m => m.StartsWith("Αποστολή αρχείου"));
+            }
+            finally { server.Close(); }
+        }
+
+        [Fact]
         public void UnreachableDeviceIsShown()
         {
             Start(esdIp: "127.0.0.250");
             Assert.StartsWith("0102 ", Shown("lblError"));
             Assert.StartsWith("0102^", Sign());
+            EsdStub late = new EsdStub("127.0.0.250").Start();
+            try { Assert.Matches("^[0-9A-F]{40} ", Sign()); }
+            finally { late.Stop(); }
+
+            var closing = new TcpListener(IPAddress.Parse("127.0.0.251"), 80);
+            closing.Start();
+            new Thread(() => { using (TcpClient c = closing.AcceptTcpClient()) c.GetStream().Read(new byte[64], 0, 64); }) { IsBackground = true }.Start();
+            try
+            {
+                configClass.esdIP = "127.0.0.251";
+                newEsdFuncs.client = null;
+                bool read = true;
+                var reading = new Thread(() => read = newEsdFuncs.ReadIDDevice()) { IsBackground = true };
+                reading.Start();
+                Assert.True(reading.Join(10000), "no answer after the device closed the connection");
+                Assert.False(read);
+            }
+            finally { closing.Stop(); }
         }
     }
 }

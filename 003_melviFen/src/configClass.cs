@@ -40,6 +40,7 @@ namespace melviFen
             sw.WriteLine("<mtxtRateD>" + RateD + "</mtxtRateD>");
             sw.WriteLine("<mtxtURLServer>" + urlServer + "</mtxtURLServer>");
             sw.WriteLine("<mtxtAESKey>" + AESKey + "</mtxtAESKey>");
+            sw.WriteLine("<mtxtTraining>" + training + "</mtxtTraining>");
             sw.WriteLine("<mtxtSendGGPS>" + SendGGPS + "</mtxtSendGGPS>");
             sw.WriteLine("<mtxtValidAESCode>" + ValidAESCode + "</mtxtValidAESCode>");
             sw.WriteLine("<mtxtCheckVatCalc>" + CheckVatCalc + "</mtxtCheckVatCalc>");

@@ -239,6 +239,7 @@ namespace melviFen
                     case "mtxtRateD": configClass.RateD = value; break;
                     case "mtxtURLServer": configClass.urlServer = value; break;
                     case "mtxtAESKey": configClass.AESKey = value; break;
+                    case "mtxtTraining": configClass.training = value; break;
                     case "mtxtSendGGPS": configClass.SendGGPS = value; break;
                     case "mtxtValidAESCode": configClass.ValidAESCode = value; break;
                     case "mtxtCheckVatCalc": configClass.CheckVatCalc = value; break;

@@ -228,7 +228,7 @@ namespace melviFen
             DateTime dt2 = DateTime.Now;
 
             DateTime dt1 = DateTime.ParseExact(dt + tm, @"ddMMyyHHmmss", provider);
-            AppDataClass.ESD_TimeSpan = dt2 - dt1;
+            AppDataClass.ESD_TimeSpan = dt1 - dt2;
         }
 
         public static string get_ESD_Time_From_Timespan()
@@ -666,7 +666,7 @@ namespace melviFen
                     }
                     else
                     {
-                        break;
+                        return false;
                     }
                 }
 
@@ -975,7 +975,7 @@ namespace melviFen
                 }
                 else
                 {
-                    sFileName = zTxtPath + strTargetS;
+                    sFileName = System.IO.Directory.GetFiles(zTxtPath, "*_d.txt")[0].Replace("_d.txt", "_s.txt");
                 }
 
                 lastSCreatedFullPath = sFileName;
@@ -1115,6 +1115,7 @@ namespace melviFen
                                                 configClass.saveConfig();
                                                 if (retSt == "OK")
                                                 {
+                                                    addSentToEkrem();
                                                     return true;
                                                 }
                                                 else
@@ -1504,7 +1505,7 @@ namespace melviFen
                     sValue = 132;
                 }
 
-                retVal += sValue.ToString("X");
+                retVal += sValue.ToString("X2");
             }
 
             return retVal;
@@ -1583,6 +1584,7 @@ namespace melviFen
 
                 if (locationFound)
                 {
+                    response1.Close();
                     response1 = sendDataToUrl(url, file);
                 }
 
@@ -1682,7 +1684,9 @@ namespace melviFen
         {
             bool rvVal = true;
             string[] serror = errorStr.Split(';');
-            switch (int.Parse(serror[1]))
+            int errorNo;
+            int.TryParse(serror.Length > 1 ? serror[1] : "", out errorNo);
+            switch (errorNo)
             {
 
                 case 1:
@@ -1778,7 +1782,7 @@ namespace melviFen
                 }
                 else
                 {
-                    if (t > 31)
+                    if (w1253[t] > 31)
                     {
                         miEpitreptoiFound = true;
                     }
@@ -1821,11 +1825,13 @@ namespace melviFen
 
                 client.EndConnect(ar);
 
-                connectDone.Set();
                 lastResult = true;
+                connectDone.Set();
             }
             catch ( Exception ex)
             {
+                client.Close();
+                client = null;
                 setErrorVars(ex);
                 AppDataClass.generalErrorNumber = "0102";
                 AppDataClass.generalErrorMessaage = @"Δεν υπάρχει σύνδεση με την ΕΑΦΔΣΣ";
@@ -1867,8 +1873,8 @@ namespace melviFen
 
                 client.EndSend(ar);
 
-                sendDone.Set();
                 lastResult = true;
+                sendDone.Set();
             }
             catch (Exception ex)
             {
@@ -1922,6 +1928,15 @@ namespace melviFen
                         response = state.sb.ToString();
                     }
                     lastResult = true;
+                    receiveDone.Set();
+                }
+                else
+                {
+                    client.Close();
+                    client = null;
+                    AppDataClass.generalErrorNumber = "0102";
+                    AppDataClass.generalErrorMessaage = @"Δεν υπάρχει σύνδεση με την ΕΑΦΔΣΣ";
+                    lastResult = false;
                     receiveDone.Set();
                 }
             }

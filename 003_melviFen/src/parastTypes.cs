@@ -21,6 +21,7 @@ namespace melviFen
 
         public static void readParastTypes(String parastFile)
         {
+            StreamReader SR = null;
             try
             {
              
@@ -29,14 +30,13 @@ namespace melviFen
                 parastProshmoL = new List<String>();
                 parastFormL    = new List<String>();
 
-                StreamReader SR;
-                SR=File.OpenText(AppDataClass.parastFile);
+                SR=File.OpenText(parastFile);
                 String S;
                 Boolean startParasReading = false;
 
                 while ((S= SR.ReadLine()) != null)
                 {
-                    if (S.Trim() == "<parastatiko>") {startParasReading = true;}
+                    if (S.Trim() == "<parastatiko>") {startParasReading = true; parastCode = 0; parastDesc = parastProshmo = parastForm = null;}
                     else if (S.Trim() == "</parastatiko>")
                     {
                         if(startParasReading==true) 
@@ -52,6 +52,10 @@ namespace melviFen
                             break;
                         }
                     }
+                    else if (S.Trim() == "" || (S.Trim().StartsWith("<") && S.Trim().EndsWith(">") && S.Trim().IndexOf('<', 1) < 0))
+                    {
+                        // a blank line, the declaration or the root's tag: no data
+                    }
                     else
                     {
                         if (!decodeXML(S)) 
@@ -65,6 +69,7 @@ namespace melviFen
             }
             catch
             {
+                if (SR != null) SR.Close();
                 MessageBox.Show("Παραστατικά:Μη συμβατό αρχείο XML!");
             }
 

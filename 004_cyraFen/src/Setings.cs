@@ -826,7 +826,10 @@ namespace cyraFen
                 }
                 
             }
-            SaveSetingsData();
+            if (check_EAFDSS_Data())
+            {
+                SaveSetingsData();
+            }
         }
 
        
@@ -945,6 +948,7 @@ namespace cyraFen
               string iVStr = IVCode;
               byte[] IV = grsumsData.ToByteArray(iVStr);
 
+              System.IO.FileStream inFile = null, outFile = null;
               try
               {
 
@@ -959,13 +963,13 @@ namespace cyraFen
                   System.Security.Cryptography.ICryptoTransform encryptor = aes.CreateEncryptor(skey, IV);
 
                   // Create streams.
-                  System.IO.FileStream inFile = new System.IO.FileStream(inputFile, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                  inFile = new System.IO.FileStream(inputFile, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 
                   byte[] test;
                   test = new byte[(int)inFile.Length];
                   inFile.Read(test, 0, (int)inFile.Length);
 
-                  System.IO.FileStream outFile = new System.IO.FileStream(outputFile, System.IO.FileMode.Create, System.IO.FileAccess.Write);
+                  outFile = new System.IO.FileStream(outputFile, System.IO.FileMode.Create, System.IO.FileAccess.Write);
 
                   System.Security.Cryptography.CryptoStream cryptotream = new System.Security.Cryptography.CryptoStream(outFile, encryptor, System.Security.Cryptography.CryptoStreamMode.Write);
 
@@ -1008,6 +1012,8 @@ namespace cyraFen
               }
               catch
               {
+                  if (inFile != null) inFile.Close();
+                  if (outFile != null) outFile.Close();
                   return false;
               }
             return true;
@@ -1027,7 +1033,7 @@ namespace cyraFen
                 iter--;
             });
 
-            if ((sum % 11) == double.Parse(afm.Substring(8)) || double.Parse(afm.Substring(8)) == 0)
+            if (((sum % 11) % 10) == double.Parse(afm.Substring(8)))
                 return true;
             else
                 return false;
@@ -1359,6 +1365,7 @@ namespace cyraFen
 
                 if (newLoc)
                 {
+                    webResp.Close();
                     webResp = sendDataToUrl(url, file);
                 }
 
@@ -1544,7 +1551,7 @@ namespace cyraFen
                 {
                     if (checkedListBox1.GetItemCheckState(1) == CheckState.Checked)
                     {
-                        checkedListBox1.SetItemChecked(2, true);
+                        e.NewValue = CheckState.Checked;
                     }
                 }
             }

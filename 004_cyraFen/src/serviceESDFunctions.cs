@@ -550,6 +550,11 @@ namespace cyraFen
             int tries = 0;
 
             replyStr = "";
+            if (testMode)
+            {
+                replyStr = "00/00/00/00/00";
+                return 0;
+            }
             while (tries < Maxtries)
             {
                 String endecodedata = String.Format("R/{0}", wClosureNo);
@@ -580,6 +585,11 @@ namespace cyraFen
             int tries = 0;
 
             replyStr = "";
+            if (testMode)
+            {
+                replyStr = "00/00/00/00/00";
+                return 0;
+            }
             while (tries < Maxtries)
             {
                 byte[] Cmd = System.Text.Encoding.Default.GetBytes("t");
@@ -611,6 +621,10 @@ namespace cyraFen
             byte[] Cmd;
 
             String strReply = "";
+            if (testMode)
+            {
+                return 0;
+            }
             while (tries < Maxtries)
             {
 
@@ -646,6 +660,10 @@ namespace cyraFen
             byte[] Cmd;
 
             String strReply = "";
+            if (testMode)
+            {
+                return 0;
+            }
             while (tries < Maxtries)
             {
                 String endecodedata = "H/" + headerdata;
