@@ -142,7 +142,7 @@ namespace Drasaren
                     return false;
             }
 
-            return true;
+            return s.Count(c => c == '.') < 2 && s.Any(char.IsDigit);
         }
 
         private static void createUniqueTxnId()
@@ -150,7 +150,7 @@ namespace Drasaren
             DateTime dateTime = DateTime.Now;
             int timeInMilliseconds = dateTime.Millisecond;
 
-            String stringTime = timeInMilliseconds.ToString();
+            String stringTime = dateTime.ToString("yyyyMMddHHmmss") + timeInMilliseconds.ToString("000");
             uniqueTxnId = new StringBuilder(new string(' ', 32 - stringTime.Length));
 
             uniqueTxnId.Append(stringTime);
