@@ -962,7 +962,8 @@ namespace melviFen
                     makeCandDfilesForZ(zNumber);
                     files = System.IO.Directory.GetFiles(zTxtPath, "*_d.txt");
                 }
-                StreamReader sr = new StreamReader(files[0]);
+                string dFileName = files[0];
+                StreamReader sr = new StreamReader(dFileName);
                 dSignature = sr.ReadLine();
                 sr.Close();
                 files = System.IO.Directory.GetFiles(zTxtPath, "*_e.txt");
@@ -975,7 +976,7 @@ namespace melviFen
                 }
                 else
                 {
-                    sFileName = System.IO.Directory.GetFiles(zTxtPath, "*_d.txt")[0].Replace("_d.txt", "_s.txt");
+                    sFileName = dFileName.Replace("_d.txt", "_s.txt");
                 }
 
                 lastSCreatedFullPath = sFileName;
