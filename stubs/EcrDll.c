@@ -1,10 +1,10 @@
 /*
  * Stand-in for EcrDll.dll, the card terminal vendor's native library that
- * 001_Drasaren drives. It is no terminal: it keeps whether an init came before
+ * Drasaren drives. It is no terminal: it keeps whether an init came before
  * in this process, and answers a sale from the request it is given.
  * Mono passes each `ref StringBuilder` as a pointer to the buffer pointer
  * (char **); a response buffer holds the length Command.InitialiseFields gives it.
- * Built by 001_Drasaren/Drasaren.csproj as libEcrDll.so beside Drasaren.exe.
+ * Built by Drasaren/Drasaren.csproj as libEcrDll.so beside Drasaren.exe.
  */
 #include <stdio.h>
 #include <stdlib.h>

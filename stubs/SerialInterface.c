@@ -1,10 +1,10 @@
 /*
  * Stand-in for SerialInterface.dll, the card terminal vendor's native library
- * that 005_Evletor drives. It is no terminal: eftPOS_Request checks the request
- * as the result table in 005_Evletor/src/Evletor.cs describes and answers a sale
+ * that Evletor drives. It is no terminal: eftPOS_Request checks the request
+ * as the result table in Evletor/src/Evletor.cs describes and answers a sale
  * from it; Active() says whether another process is inside eftPOS_Request, which
  * holds a lock on a file in the temporary folder meanwhile.
- * Built by 005_Evletor/Evletor.csproj as libSerialInterface.so beside Evletor.exe.
+ * Built by Evletor/Evletor.csproj as libSerialInterface.so beside Evletor.exe.
  */
 #include <ctype.h>
 #include <fcntl.h>
