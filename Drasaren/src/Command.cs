@@ -158,7 +158,7 @@ namespace Drasaren
 
         internal static void Main(string[] args)
         {
-            int cur = 5;
+            int amountIndex = 5;
             DateTime curTime = DateTime.Now;
             String stringCurTime = curTime.Day.ToString() + "." + curTime.Month.ToString() + "." + curTime.Year.ToString() + "   " +
                                    curTime.Hour.ToString() + ":" + curTime.Minute.ToString() + ":" + curTime.Second.ToString();
@@ -205,7 +205,7 @@ namespace Drasaren
 
                     if (args[1].Equals("IP"))
                     {
-                        cur = 6;
+                        amountIndex = 6;
                         host = new StringBuilder(args[2]);
                         ip_port = Convert.ToInt32(args[3]);
                         if (!args[4].Equals("0"))
@@ -232,7 +232,7 @@ namespace Drasaren
                             return;
                         }
 
-                        cur = 9;
+                        amountIndex = 9;
 
                         com_port = new StringBuilder(args[2]);
                         com_rate = Convert.ToInt32(args[3]);
@@ -253,7 +253,7 @@ namespace Drasaren
                         System.Console.WriteLine("TIMESTAMP : " + stringCurTime + " Successfully connected to Drasaren COM interface");
                     }
 
-                    if (args[cur].Length > 13)
+                    if (args[amountIndex].Length > 13)
                     {
                         System.Console.WriteLine("ERROR : 7");
                         System.Console.WriteLine("DIAGNOSTIC : Invalid amount length in sale command");
@@ -261,14 +261,14 @@ namespace Drasaren
                         return;
                     }
 
-                    if (!IsNumeric(args[cur]))
+                    if (!IsNumeric(args[amountIndex]))
                     {
                         System.Console.WriteLine("ERROR : 8");
                         System.Console.WriteLine("DIAGNOSTIC : Amount argument is not a number, in sale command");
                         System.Console.WriteLine("ACTION : Aborting");
                         return;
                     }
-                    if (!args[cur].Contains("."))
+                    if (!args[amountIndex].Contains("."))
                     {
                         System.Console.WriteLine("ERROR : 9");
                         System.Console.WriteLine("DIAGNOSTIC : Amount argument is not a decimal number, in sale command");
@@ -282,8 +282,8 @@ namespace Drasaren
                     sessionId = new StringBuilder("000000");
                     msgType = new StringBuilder("200");
                     msgCode = new StringBuilder("00");
-                    amount = new StringBuilder(args[cur]);
-                    amountLen = args[cur].Length;
+                    amount = new StringBuilder(args[amountIndex]);
+                    amountLen = args[amountIndex].Length;
                     msgOpt = new StringBuilder("0000");
                     
                     sale_result = sale10(ref sessionId, ref msgType, ref msgCode, ref uniqueTxnId, ref amount, amountLen,

@@ -20,10 +20,10 @@ namespace Evletor
                 REPLYSTRUCTURE RepStruct = new REPLYSTRUCTURE();
 
                 string invoicenumber = args[0];
-                string olditem_id = args[1];
+                string amount = args[1];
                 string tipAmount = "000000000000";
 
-                ReqStruct.SetRequestObject(invoicenumber, olditem_id, tipAmount);
+                ReqStruct.SetRequestObject(invoicenumber, amount, tipAmount);
                 // Execute request
                 uint Result = Evletor.eftPOS_Request(ref ReqStruct, ref RepStruct);
 

@@ -742,12 +742,12 @@ namespace cyraFen
 
         public bool StringTOFloat(string data, ref float num)
         {
-            System.Globalization.CultureInfo grCultureInfo = new System.Globalization.CultureInfo("");
-            grCultureInfo = System.Globalization.CultureInfo.InvariantCulture;
+            System.Globalization.CultureInfo invariantCulture = new System.Globalization.CultureInfo("");
+            invariantCulture = System.Globalization.CultureInfo.InvariantCulture;
             num = 0;
             try
             {
-                decimal dnum = Convert.ToDecimal(data, grCultureInfo);
+                decimal dnum = Convert.ToDecimal(data, invariantCulture);
                 if (dnum == 0)
                 {
                     return false;
@@ -965,15 +965,15 @@ namespace cyraFen
                   // Create streams.
                   inFile = new System.IO.FileStream(inputFile, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 
-                  byte[] test;
-                  test = new byte[(int)inFile.Length];
-                  inFile.Read(test, 0, (int)inFile.Length);
+                  byte[] inByte;
+                  inByte = new byte[(int)inFile.Length];
+                  inFile.Read(inByte, 0, (int)inFile.Length);
 
                   outFile = new System.IO.FileStream(outputFile, System.IO.FileMode.Create, System.IO.FileAccess.Write);
 
                   System.Security.Cryptography.CryptoStream cryptotream = new System.Security.Cryptography.CryptoStream(outFile, encryptor, System.Security.Cryptography.CryptoStreamMode.Write);
 
-                  cryptotream.Write(test, 0, (int)inFile.Length);
+                  cryptotream.Write(inByte, 0, (int)inFile.Length);
                   cryptotream.FlushFinalBlock();
 
                   aes.Clear();
@@ -1531,21 +1531,21 @@ namespace cyraFen
                 return;
             }
            
-            string galia = e.Index.ToString();
+            string itemIndex = e.Index.ToString();
 
-            if (galia == "0")
+            if (itemIndex == "0")
             {
                 return;
             }
 
-            if (galia == "1")
+            if (itemIndex == "1")
             {
                 if (e.NewValue == CheckState.Checked)
                 {
                     checkedListBox1.SetItemChecked(2, true);
                 }
             }
-            if (galia == "2")
+            if (itemIndex == "2")
             {
                 if (e.NewValue == CheckState.Unchecked)
                 {
@@ -1559,9 +1559,9 @@ namespace cyraFen
 
         private void checkedListBox1_SelectedIndexChanged(object sender, EventArgs e)
         {
-            int galia = checkedListBox1.SelectedIndex;
+            int itemIndex = checkedListBox1.SelectedIndex;
 
-            if (galia == 2)
+            if (itemIndex == 2)
             {
                 if (checkedListBox1.GetItemCheckState(1) == CheckState.Checked)
                 {
@@ -1572,9 +1572,9 @@ namespace cyraFen
 
         private void checkedListBox1_MouseDoubleClick(object sender, MouseEventArgs e)
         {
-            int galia = checkedListBox1.SelectedIndex;
+            int itemIndex = checkedListBox1.SelectedIndex;
 
-            if (galia == 2)
+            if (itemIndex == 2)
             {
                 if (checkedListBox1.GetItemCheckState(1) == CheckState.Checked)
                 {

@@ -94,9 +94,9 @@ namespace melteRel
         }
         private byte[] getSignatureBytes(string sigText)
         {
-            Encoding ans = Encoding.GetEncoding("ISO-8859-7");
+            Encoding e7 = Encoding.GetEncoding("ISO-8859-7");
             string command = sigText + '\x03';
-            return ans.GetBytes(command);
+            return e7.GetBytes(command);
         }
         private string GetResponse(NetworkStream stream)
         {

@@ -1007,9 +1007,9 @@ namespace melviFen
         {
             bool retVal = false;
 
-            int izZ = int.Parse(lastZSent);
+            int lastZ = int.Parse(lastZSent);
             string retSt = "";
-            for (int x = izZ+1; x < AppDataClass.currentZ; x++)
+            for (int x = lastZ+1; x < AppDataClass.currentZ; x++)
             {
                 
                 if (createSFile(x))
@@ -1789,9 +1789,9 @@ namespace melviFen
                     }
                 }
             }
-            byte[] realetn = new byte[k];
-            Array.Copy(retVal, realetn, k);
-            return realetn;
+            byte[] isoBytes = new byte[k];
+            Array.Copy(retVal, isoBytes, k);
+            return isoBytes;
         }
 
         public static byte[] utf2iso(byte[] utf8Bytes)
