@@ -1,9 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-using System.Security.Cryptography.X509Certificates;  //+Certificades
-using System.Net.Security;  //Validation Callback
 
 namespace melteRel
 {

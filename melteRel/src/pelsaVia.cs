@@ -32,7 +32,7 @@ namespace melteRel
             Win32Exception WE = ex as Win32Exception;
             if(WE == null) WE = (ex.InnerException as Win32Exception);
             if(WE != null) eCode = WE.ErrorCode;
-            return "-" + eCode.ToString() + "^" + ex.Message.ToString();
+            return "-" + eCode.ToString() + "^" + ex.Message;
         }
         private string processResponseForErrors(string respString)
         {
@@ -274,8 +274,7 @@ namespace melteRel
                     taxDate = parts[4];
                     taxTime = parts[5];
                     zDevId = parts[6];
-                    string closingNo = zNo.ToString();
-                    string retText = writeCDFiles(paSZ, taxDate, taxTime, salesDate, salesTime, zDevId, closingNo.ToString().Trim());
+                    writeCDFiles(paSZ, taxDate, taxTime, salesDate, salesTime, zDevId, zNo.ToString());
                 }
 
                 tc.Dispose();
@@ -288,7 +287,7 @@ namespace melteRel
         private string getZpathName(string pathABCSernoZno, string zNo)
         {
             int idx1 = pathABCSernoZno.IndexOf("\\Z");
-            return pathABCSernoZno.Substring(0, idx1) + "\\Z" + zNo.ToString().Trim();
+            return pathABCSernoZno.Substring(0, idx1) + "\\Z" + zNo.Trim();
         }
         private bool createSFile(string pathABCSnZn, string esdIP)
         {
@@ -556,7 +555,6 @@ namespace melteRel
             // code
             string formitem = string.Format(formdataTemplate, "IV", sIVCode);
             byte[] formitembytes = System.Text.Encoding.UTF8.GetBytes(formitem);
-            string scd = Encoding.Default.GetString(formitembytes);
 
             memStream.Write(formitembytes, 0, formitembytes.Length);
             memStream.Write(boundarybytes, 0, boundarybytes.Length);
@@ -568,7 +566,6 @@ namespace melteRel
             string temp = string.Format(formdatafiletemplate, "S_TXT_FILE", sFilePathEncrypt);
 
             byte[] databytes = System.Text.Encoding.UTF8.GetBytes(temp);
-            string sFileConten = System.Text.Encoding.Default.GetString(databytes);
 
             memStream.Write(databytes, 0, databytes.Length);
             FileStream fileStream = new System.IO.FileStream(sFilePathEncrypt, FileMode.Open, System.IO.FileAccess.Read);
@@ -593,8 +590,6 @@ namespace melteRel
                 byte[] tempBuffer = new byte[memStream.Length];
                 memStream.Read(tempBuffer, 0, tempBuffer.Length);
                 memStream.Close();
-
-                scd = System.Text.Encoding.Default.GetString(tempBuffer);
 
                 requestStream.Write(tempBuffer, 0, tempBuffer.Length);
                 requestStream.Close();
@@ -621,7 +616,6 @@ namespace melteRel
             addToLog(logFilePath, logMsg, false);
 
             Form f = new Form();
-            f.Text = "";
             f.Width = 300;
             f.Height = 80;
             f.Text = "Αποστολή σε εξέλιξη...";
@@ -1243,9 +1237,7 @@ namespace melteRel
             string[] eParts = eData.Split(';');
             if (eParts.Length != 17)
             {
-                string eStr1 = "901^Λάθος αριθμός παραμέτρων στην γραμμή e. Απαιτούνται 17 παράμετροι και βρέθηκαν: ";
-                int eIn = eParts.Length;
-                retVal = eStr1 + eIn.ToString();
+                retVal = "901^Λάθος αριθμός παραμέτρων στην γραμμή e. Απαιτούνται 17 παράμετροι και βρέθηκαν: " + eParts.Length;
                 return retVal;
             }
             else
@@ -1511,7 +1503,7 @@ namespace melteRel
                 iToZno = hlp;
             }
 
-            string fPatt = string.Format("*_e.txt");
+            string fPatt = "*_e.txt";
 
             for (int contZ = iFmZno; contZ < (iToZno + 1); contZ++)
             {
@@ -1615,7 +1607,7 @@ namespace melteRel
                             tc.Dispose();
                             return retVal;
                         }
-                        string pathABCSernoZno = PathABC + "\\" + zDevId + "\\Z" + closingNo.ToString().Trim();
+                        string pathABCSernoZno = PathABC + "\\" + zDevId + "\\Z" + closingNo.Trim();
                         ThreadStart childref = delegate
                         {
                             runSendAade(closingNo, esdIP, pathABCSernoZno, aadeServerUrl, aadeAESKey);
