@@ -460,7 +460,6 @@ namespace cyraFen
             InitializeComponent();
             grsumsData = grsumsform;
 
-            string test = RadomIV();
             Prefix.Clear();
             Sufix.Clear();
             checklb = true;
@@ -742,8 +741,7 @@ namespace cyraFen
 
         public bool StringTOFloat(string data, ref float num)
         {
-            System.Globalization.CultureInfo invariantCulture = new System.Globalization.CultureInfo("");
-            invariantCulture = System.Globalization.CultureInfo.InvariantCulture;
+            System.Globalization.CultureInfo invariantCulture = System.Globalization.CultureInfo.InvariantCulture;
             num = 0;
             try
             {
@@ -861,7 +859,7 @@ namespace cyraFen
                         // prepend the IV
                         ms.Write(aes.IV, 0, 16);
 
-                        using (System.Security.Cryptography.CryptoStream cs = new System.Security.Cryptography.CryptoStream((Stream)ms, encryptor, System.Security.Cryptography.CryptoStreamMode.Write))
+                        using (System.Security.Cryptography.CryptoStream cs = new System.Security.Cryptography.CryptoStream(ms, encryptor, System.Security.Cryptography.CryptoStreamMode.Write))
                         {
                             cs.Write(input, 0, input.Length);
                             cs.FlushFinalBlock();
@@ -893,7 +891,7 @@ namespace cyraFen
 
                     using (System.Security.Cryptography.ICryptoTransform decryptor = aes.CreateDecryptor(aes.Key, aes.IV))
                     {
-                        using (System.Security.Cryptography.CryptoStream cs = new System.Security.Cryptography.CryptoStream((Stream)ms, decryptor, System.Security.Cryptography.CryptoStreamMode.Read))
+                        using (System.Security.Cryptography.CryptoStream cs = new System.Security.Cryptography.CryptoStream(ms, decryptor, System.Security.Cryptography.CryptoStreamMode.Read))
                         {
                             byte[] buffer = new Byte[encryptedString.Length];
                             int bytesRead = cs.Read(buffer, 0, encryptedString.Length);
@@ -942,11 +940,8 @@ namespace cyraFen
                   NewIV = true;
               }
 
-              string keStr = grsumsData.AESKey;
-              byte[] skey = grsumsData.ToByteArray(keStr);
-
-              string iVStr = IVCode;
-              byte[] IV = grsumsData.ToByteArray(iVStr);
+              byte[] skey = grsumsData.ToByteArray(grsumsData.AESKey);
+              byte[] IV = grsumsData.ToByteArray(IVCode);
 
               System.IO.FileStream inFile = null, outFile = null;
               try
@@ -1411,7 +1406,6 @@ namespace cyraFen
             string formdataTemplate = "\r\n--" + boundary + "\r\nContent-Disposition: form-data; name=\"{0}\";\r\n\r\n{1}";
             string formitem = string.Format(formdataTemplate, "IV", IVCode);
             byte[] formitembytes = System.Text.Encoding.UTF8.GetBytes(formitem);
-            string testa = System.Text.Encoding.Default.GetString(formitembytes);
             memStream.Write(formitembytes, 0, formitembytes.Length);
             memStream.Write(boundarybytes, 0, boundarybytes.Length);
 
@@ -1419,7 +1413,6 @@ namespace cyraFen
             string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\n; Content-Type: application/octet-stream\r\n\r\n";
             string header = string.Format(headerTemplate, "S_TXT_FILE", file);
             byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(header);
-            string testaa = System.Text.Encoding.Default.GetString(headerbytes);
             memStream.Write(headerbytes, 0, headerbytes.Length);
 
             System.IO.FileStream fileStream = new System.IO.FileStream(file, System.IO.FileMode.Open, System.IO.FileAccess.Read);
@@ -1443,7 +1436,6 @@ namespace cyraFen
                 byte[] tempBuffer = new byte[memStream.Length];
                 memStream.Read(tempBuffer, 0, tempBuffer.Length);
                 memStream.Close();
-                string tre = System.Text.Encoding.Default.GetString(tempBuffer);
 
                 requestStream.Write(tempBuffer, 0, tempBuffer.Length);
                 requestStream.Close();
@@ -1466,11 +1458,6 @@ namespace cyraFen
 
         private void btCheckTraining_Click(object sender, EventArgs e)
         {
-            string numbe = "2";
-            if (numbe == "")
-            {
-                return;
-            }
             string _a_file = "";
             string result = "";
 

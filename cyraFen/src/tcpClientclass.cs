@@ -21,8 +21,8 @@ namespace cyraFen
             this.stream = tcpc.GetStream();
             this.signature = "";
             this.status = 0;
-            this.stx = Convert.ToByte(2);
-            this.etx = Convert.ToByte(3);
+            this.stx = 2;
+            this.etx = 3;
             bytesTosign = new List<byte>();
 
         }
@@ -37,7 +37,7 @@ namespace cyraFen
                 {
                     if (!started)
                     {
-                        if (bytes[i] == (stx))
+                        if (bytes[i] == stx)
                             started = true;
                     }
                     else

@@ -7,8 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.Remoting.Contexts;
-using System.Runtime.Remoting.Messaging;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -160,8 +158,7 @@ namespace melviFen
             }
             else
             {
-                bool retVal = false;
-                retVal = sendCommandToESD(getCommandBytes("a"));
+                bool retVal = sendCommandToESD(getCommandBytes("a"));
                 if (retVal)
                 {
                     AppDataClass.snESD = response.Split('/')[3];
@@ -175,8 +172,7 @@ namespace melviFen
         {
             if (!AppDataClass.testMode)
             {
-                bool retVal = false;
-                retVal = sendCommandToESD(getCommandBytes("R/0"));
+                bool retVal = sendCommandToESD(getCommandBytes("R/0"));
                 if (retVal)
                 {
                     string[] replies = response.Split('/');
@@ -207,8 +203,7 @@ namespace melviFen
         {
             if (!AppDataClass.testMode)
             {
-                bool success = false;
-                success = sendCommandToESD(getCommandBytes("t"));
+                bool success = sendCommandToESD(getCommandBytes("t"));
                 if (success)
                 {
 
@@ -238,7 +233,7 @@ namespace melviFen
 
         public static int send_Sig_ESD(byte[] sigBytes, string eLine, bool reload)
         {
-            byte[] commBytes = new byte[1]; ;
+            byte[] commBytes;
 
             if (!AppDataClass.testMode)
             {
@@ -301,9 +296,7 @@ namespace melviFen
 
         private static int cancel()
         {
-            byte[] commandBytes = new byte[1];
-
-            commandBytes = getCommandBytes("^");
+            byte[] commandBytes = getCommandBytes("^");
             if (sendCommandToESD(commandBytes))
             {
                 AppDataClass.generalErrorNumber = "-1";
@@ -332,14 +325,12 @@ namespace melviFen
             if (win32ex != null)
                 systemErrorCode = win32ex.ErrorCode;
 
-            systemErrorDesc = ex.Message.ToString();
+            systemErrorDesc = ex.Message;
         }
 
         private static byte[] getCommandBytes(string command)
         {
-            string comm = "";
-
-            comm = command + "\x03";
+            string comm = command + "\x03";
 
             return Encoding.Default.GetBytes(comm);
         }
@@ -367,9 +358,9 @@ namespace melviFen
             string[] result;
 
             result = response.Split('/');
-            bErrorCode = (byte)int.Parse(string.Format("{0}", result[0]), System.Globalization.NumberStyles.HexNumber);
-            bDevStatus = (byte)int.Parse(string.Format("{0}", result[1]), System.Globalization.NumberStyles.HexNumber);
-            bAppStatus = (byte)int.Parse(string.Format("{0}", result[2]), System.Globalization.NumberStyles.HexNumber);
+            bErrorCode = (byte)int.Parse(result[0], System.Globalization.NumberStyles.HexNumber);
+            bDevStatus = (byte)int.Parse(result[1], System.Globalization.NumberStyles.HexNumber);
+            bAppStatus = (byte)int.Parse(result[2], System.Globalization.NumberStyles.HexNumber);
 
             if (ESDHasError(response))
             {
@@ -389,7 +380,7 @@ namespace melviFen
                     {
                         if (CheckOtherErrors(response))
                         {
-                            if ((Convert.ToInt16(systemErrorCode) == (Convert.ToInt16(cmderr.CMDERR_INPROGRESS))))
+                            if (systemErrorCode == (int)cmderr.CMDERR_INPROGRESS)
                             {
                                 AppDataClass.generalErrorNumber = "0400";
                                 AppDataClass.generalErrorMessaage = "Η ΕΑΦΔΣΣ είναι σε διαδικασία έκδοσης απόδειξης:" + systemErrorDesc;
@@ -581,9 +572,7 @@ namespace melviFen
 
         public static bool SetHeadrData(byte[] commandBytes)
         {
-            bool retVal = false;
-
-            retVal = sendCommandToESD(commandBytes);
+            bool retVal = sendCommandToESD(commandBytes);
             if (retVal)
             {
                 if (processResponseForErrors() > 0)
@@ -826,8 +815,7 @@ namespace melviFen
                                             {
                                                 aadeComminication.Add("Αποστολή αρχείου:" + encryptedFile + " στην ΑΑΔΕ.");
 
-                                                string resText = "OK";
-                                                resText = UploadFilesToRemoteUrl(configClass.urlServer, encryptedFile);
+                                                string resText = UploadFilesToRemoteUrl(configClass.urlServer, encryptedFile);
 
                                                 if (resText == "NotConnecting")
                                                 {
@@ -1077,7 +1065,6 @@ namespace melviFen
                         {
                             aadeComminication.Add("Αποστολή αρχείου:" + encryptedFile + " στην ΑΑΔΕ.");
 
-                            retSt = "OK";
                             retSt = UploadFilesToRemoteUrl(configClass.urlServer, encryptedFile);
                             if (retSt == "NotConnecting")
                             {
@@ -1111,7 +1098,6 @@ namespace melviFen
                                                     return false;
                                                 }
                                                 aadeComminication.Add("Αποστολή αρχείου:" + encryptedFile + " στην ΑΑΔΕ.");
-                                                retSt = "OK";
                                                 retSt = UploadFilesToRemoteUrl(configClass.urlServer, encryptedFile);
                                                 configClass.saveConfig();
                                                 if (retSt == "OK")
@@ -1256,7 +1242,7 @@ namespace melviFen
 
         private static string getIssuedZDFromFile()
         {
-            string zTxtPath = @configClass.PathabcFiles + @"\" + AppDataClass.snESD + @"\Z" + AppDataClass.issuedZ.ToString("###0") + @"\";
+            string zTxtPath = configClass.PathabcFiles + @"\" + AppDataClass.snESD + @"\Z" + AppDataClass.issuedZ.ToString("###0") + @"\";
             string[] dFiles = System.IO.Directory.GetFiles(zTxtPath, "*_d.txt");
             string dFileSig = "";
             StreamReader sr = new StreamReader(dFiles[0]);
@@ -1267,7 +1253,7 @@ namespace melviFen
 
         private static void getEkremEfiles()
         {
-            string zTxtPath = @configClass.PathabcFiles + @"\" + AppDataClass.snESD + @"\Z" + AppDataClass.currentZ.ToString("###0") + @"\";
+            string zTxtPath = configClass.PathabcFiles + @"\" + AppDataClass.snESD + @"\Z" + AppDataClass.currentZ.ToString("###0") + @"\";
             string sentFile = zTxtPath + AppDataClass.eFilesSentFileName;
 
             tmpEfilesToSend = new List<string>();
@@ -1312,7 +1298,7 @@ namespace melviFen
 
         private static void addSentToEkrem()
         {
-            string zTxtPath = @configClass.PathabcFiles + @"\" + AppDataClass.snESD + @"\Z" + AppDataClass.currentZ.ToString("###0") + @"\";
+            string zTxtPath = configClass.PathabcFiles + @"\" + AppDataClass.snESD + @"\Z" + AppDataClass.currentZ.ToString("###0") + @"\";
             string sentFile = zTxtPath + AppDataClass.eFilesSentFileName;
             StreamWriter sw;
 
@@ -1740,34 +1726,34 @@ namespace melviFen
 
         public static void setIsoCodes()
         {
-            for (int z = 0; z < 9; z++) { win1253toiso[z] = (byte)0; }
-            win1253toiso[9] = (byte)9;
-            win1253toiso[10] = (byte)10;
-            win1253toiso[11] = (byte)0;
-            win1253toiso[12] = (byte)12;
-            win1253toiso[13] = (byte)13;
-            for (int z = 14; z < 26; z++) { win1253toiso[z] = (byte)0; }
-            win1253toiso[26] = (byte)26;
-            for (int z = 27; z < 32; z++) { win1253toiso[z] = (byte)0; }
+            for (int z = 0; z < 9; z++) { win1253toiso[z] = 0; }
+            win1253toiso[9] = 9;
+            win1253toiso[10] = 10;
+            win1253toiso[11] = 0;
+            win1253toiso[12] = 12;
+            win1253toiso[13] = 13;
+            for (int z = 14; z < 26; z++) { win1253toiso[z] = 0; }
+            win1253toiso[26] = 26;
+            for (int z = 27; z < 32; z++) { win1253toiso[z] = 0; }
             for (int z = 32; z < 127; z++) { win1253toiso[z] = (byte)z; }
-            win1253toiso[127] = (byte)0;
-            win1253toiso[128] = (byte)164;
-            for (int z = 129; z < 139; z++) { win1253toiso[z] = (byte)0; }
-            win1253toiso[140] = (byte)60;
-            for (int z = 141; z < 150; z++) { win1253toiso[z] = (byte)0; }
-            win1253toiso[150] = (byte)45;
-            win1253toiso[151] = (byte)45;
-            for (int z = 152; z < 155; z++) { win1253toiso[z] = (byte)0; }
-            win1253toiso[155] = (byte)47;
-            for (int z = 156; z < 161; z++) { win1253toiso[z] = (byte)0; }
-            win1253toiso[161] = (byte)181;
-            win1253toiso[162] = (byte)182;
+            win1253toiso[127] = 0;
+            win1253toiso[128] = 164;
+            for (int z = 129; z < 139; z++) { win1253toiso[z] = 0; }
+            win1253toiso[140] = 60;
+            for (int z = 141; z < 150; z++) { win1253toiso[z] = 0; }
+            win1253toiso[150] = 45;
+            win1253toiso[151] = 45;
+            for (int z = 152; z < 155; z++) { win1253toiso[z] = 0; }
+            win1253toiso[155] = 47;
+            for (int z = 156; z < 161; z++) { win1253toiso[z] = 0; }
+            win1253toiso[161] = 181;
+            win1253toiso[162] = 182;
             for (int z = 163; z < 173; z++) { win1253toiso[z] = (byte)z; }
-            win1253toiso[173] = (byte)0;
+            win1253toiso[173] = 0;
             for (int z = 174; z < 210; z++) { win1253toiso[z] = (byte)z; }
-            win1253toiso[210] = (byte)0;
+            win1253toiso[210] = 0;
             for (int z = 211; z < 255; z++) { win1253toiso[z] = (byte)z; }
-            win1253toiso[255] = (byte)0;
+            win1253toiso[255] = 0;
         }
 
         public static byte[] getIsoBytes(byte[] w1253)
@@ -1776,7 +1762,7 @@ namespace melviFen
             byte[] retVal = new byte[w1253.Length];
             for (int t = 0; t < w1253.Length; t++)
             {
-                if (win1253toiso[w1253[t]] != (byte)0)
+                if (win1253toiso[w1253[t]] != 0)
                 {
                     retVal[k] = win1253toiso[w1253[t]];
                     k++;

@@ -111,8 +111,8 @@ namespace melviFen
             int parastIndex = -1;
             try
             {
-                Int16 parastNum = Convert.ToInt16(parast.ToString().Trim());
-                for (Int16 i = 0; i < ((IEnumerable<Int16>)parastCodeL).Count<Int16>(); ++i)
+                Int16 parastNum = Convert.ToInt16(parast.Trim());
+                for (Int16 i = 0; i < parastCodeL.Count; ++i)
                 {
                     if (parastCodeL[i] == parastNum)
                     {
