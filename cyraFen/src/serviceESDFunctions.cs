@@ -66,17 +66,17 @@ namespace cyraFen
                     switch (retRepl)
                     {
 
-                        case 0x01:
-                        case 0x02:
-                        case 0x03:
-                        case 0x04:
-                        case 0x05:
-                        case 0x06:
-                        case 0x0E:
-                        case 0x27:
-                        case 0x28:
-                        case 0x29:
-                        case 0x2A:
+                        case (int)cmderr.CMDERR_NUMFIELDS:
+                        case (int)cmderr.CMDERR_FIELDLONG:
+                        case (int)cmderr.CMDERR_FIELDSMALL:
+                        case (int)cmderr.CMDERR_FIELDSIZE:
+                        case (int)cmderr.CMDERR_FIELDCHECK:
+                        case (int)cmderr.CMDERR_BADREQ:
+                        case (int)cmderr.CMDERR_BUSY:
+                        case (int)cmderr.CMDERR_ISPRINTING:
+                        case (int)cmderr.CMDERR_PRNBUSY:
+                        case (int)cmderr.CMDERR_TEMPHIGH:
+                        case (int)cmderr.CMDERR_ISPRNISBUSY:
                             retVal = true;
                             break;
                     }
@@ -103,31 +103,31 @@ namespace cyraFen
 
                     switch (retRepled)
                     {
-                        case 0x1E:
-                        case 0x1F:
-                        case 0x21:
-                        case 0x22:
+                        case (int)cmderr.CMDERR_NODATA:
+                        case (int)cmderr.CMDERR_NOSIGNATURE:
+                        case (int)cmderr.CMDERR_RCVROPEN:
+                        case (int)cmderr.CMDERR_NORESET:
                             break;
-                        case 0x0B:
-                        case 0x0C:
-                        case 0x1A:
-                        case 0x1B:
+                        case (int)cmderr.CMDERR_NONRTCJUMPER:
+                        case (int)cmderr.CMDERR_RTCDATA:
+                        case (int)cmderr.CMDERR_PRINTEROFFLINE:
+                        case (int)cmderr.CMDERR_FISCALOFFLINE:
                             retVal = true;
                             this.strMessage = "Η ΦΜ δεν λειτουργεί.\r\n" + "Επικοινωνία με την τεχνική υποστήριξη";
                             break;
-                        case 0x1C:
+                        case (int)cmderr.CMDERR_FATAL:
                             retVal = true;
                             this.strMessage = "Η ΕΑΦΔΣΣ χρειάζεται συντήρηση" + "\r\nΕπικοινωνία με την τεχνική υποστήριξη";
                             break;
-                        case 0x1D:
+                        case (int)cmderr.CMDERR_FISCALFULL:
                             retVal = true;
                             this.strMessage = "Η ΦΜ γέμισε.\r\nΕπικοινωνία με την τεχνική υποστήριξη";
                             break;
-                        case 0x20:
+                        case (int)cmderr.CMDERR_BATTERYBAD:
                             retVal = true;
                             this.strMessage = "Πρόβλημα στην εσωτερική μπαταρία" + "\r\nΕπικοινωνία με την τεχνική υποστήριξη";
                             break;
-                        case 0x23:
+                        case (int)cmderr.CMDERR_BADRTC:
                             retVal = true;
                             this.strMessage = "Εσωτερικό πρόβλημα RTC" + "\r\nΕπικοινωνία με την τεχνική υποστήριξη";
                             break;
@@ -155,36 +155,36 @@ namespace cyraFen
 
                     switch (retRepl)
                     {
-                        case 0x15:
-                        case 0x16:
+                        case (int)cmderr.CMDERR_ZNUMERR:
+                        case (int)cmderr.CMDERR_ZRECORDBAD:
                             break;
-                        case 0x17:
+                        case (int)cmderr.CMDERR_INTOMENU:
                             retVal = true;
                             this.strMessage = "Η ΕΑΦΔΣΣ χρησιμοποιείται από το πληκτρολόγιο.\r\nΑφού τελειώσει, πατήστε OK.";
                             break;
-                        case 0x19:
+                        case (int)cmderr.CMDERR_PAPEREND:
                             retVal = true;
                             this.strMessage = "Τέλος χαρτιού στην ΕΑΦΔΣΣ.\r\n" +
                                                                        "Προσθέστε χαρτί και πιέστε OK";
 
                             break;
-                        case 0x14:
+                        case (int)cmderr.CMDERR_TAKEZ:
                             retVal = true;
                             this.strMessage = "Ανοικτή ημέρα. Εκδόστε Ζ..\r\n" +
                                                                             "Επαναλαβατε τη διαδικασία.";
 
                             break;
-                        case 0x18:
+                        case (int)cmderr.CMDERR_DAYFULL:
                             retVal = true;
                             this.strMessage = "Ανοικτή ημέρα. Εκδόστε Ζ..\r\n" +
                                                                            "Επαναλαβατε τη διαδικασία.";
                             break;
-                        case 0x24:
+                        case (int)cmderr.CMDERR_DATEWARNING:
                             retVal = true;
                             this.strMessage = "Ανοικτή ημέρα. Εκδόστε Ζ..\r\n" +
                                                                            "Επαναλαβατε τη διαδικασία.";
                             break;
-                        case 0x0A:
+                        case (int)cmderr.CMDERR_DAYOPEN:
                             retVal = true;
                             this.strMessage = "Ανοικτή ημέρα. Εκδόστε Ζ..\r\n" +
                                                                            "Επαναλαβατε τη διαδικασία.";
@@ -206,15 +206,15 @@ namespace cyraFen
             {
                 switch (Rc)
                 {
-                    case 0x00:
+                    case (int)cmderr.CMDERR_NONE:
                         return 0;
-                    case 0x10:
+                    case (int)cmderr.CMDERR_INPROGRESS:
                         this.strMessage = "ERROR:" + cmderr.CMDERR_INPROGRESS;
                         break;
-                    case 0x21:
+                    case (int)cmderr.CMDERR_RCVROPEN:
                         this.strMessage = "ERROR:" + cmderr.CMDERR_RCVROPEN;
                         break;
-                    case 0x22:
+                    case (int)cmderr.CMDERR_NORESET:
                         this.strMessage = "ERROR:" + cmderr.CMDERR_NORESET;
                         break;
                     default:
