@@ -870,7 +870,7 @@ namespace melteRel
         }
 
 
-        //report second
+        // reports
 
         string getEsdIdAndZ(string fullPath)
         {
